@@ -106,9 +106,10 @@ namespace LogAnalyzer.Core.Services
                 // 应用高级过滤器（如果提供）
                 if (filterConfig?.Rules?.Any(r => r.Enabled) == true)
                 {
-                    // Only the progress message is reported here; filterConfig is not passed to
-                    // the analyzer below.
+                    // Only the entries that the group's enabled rules select go on to the analyzer
+                    // and the geolocation step below.
                     progress?.Report(new AnalysisProgress { Percentage = 72, Message = "应用高级过滤器..." });
+                    allLogs = allLogs.Where(l => FilterService.Matches(filterConfig, l)).ToList();
                 }
 
                 // 解析日期范围
@@ -212,7 +213,8 @@ namespace LogAnalyzer.Core.Services
                     IP = s.IP,
                     Description = s.Description,
                     Count = s.Count,
-                    Severity = s.Severity
+                    Severity = s.Severity,
+                    ThreatScore = s.ThreatScore
                 }).ToList() ?? new List<SecurityIssue>(),
                 StatusCodeDistribution = coreResult.StatusCodeDistribution,
                 TopUrls = coreResult.TopUrls,

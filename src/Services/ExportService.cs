@@ -163,9 +163,8 @@ namespace LogAnalyzer.Core.Services
                 row++;
             }
             
-            // Column 1 is auto-fitted because URLs vary widely in length; this must run after all
-            // rows are written to measure them.
-            worksheet.Column(1).AutoFit();
+            // Column 1 gets a fixed width wide enough for typical URLs.
+            worksheet.Column(1).Width = 60;
             worksheet.Column(2).Width = 15;
         }
 

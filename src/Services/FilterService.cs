@@ -1,5 +1,9 @@
+using System.Buffers.Binary;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using LogAnalyzer.Core.Models;
 using Serilog;
 
@@ -173,7 +177,7 @@ namespace LogAnalyzer.Core.Services
             // 按类型分组
             var rulesByType = filterGroup.Rules
                 .Where(r => r.Enabled)
-                .GroupBy(r => r.Type);
+                .GroupBy(r => r.Type == FilterType.IpRange ? FilterType.IpAddress : r.Type);
 
             // IpAddress and IpRange rules share the filter_ips key, so both kinds end up in one
             // list. Disabled rules are dropped before grouping; if every rule is disabled, only
@@ -286,6 +290,62 @@ namespace LogAnalyzer.Core.Services
             // The prefix is limited to 0–32 even when the address part is IPv6, so an IPv6 CIDR
             // such as "::/64" is rejected.
             return prefixLength >= 0 && prefixLength <= 32;
+        }
+
+        /// <summary>
+        /// 判断日志条目是否被过滤器组的已启用规则选中
+        /// </summary>
+        public static bool Matches(FilterGroup filterGroup, LogEntry entry)
+        {
+            var results = filterGroup.Rules.Where(r => r.Enabled).Select(r => Matches(r, entry));
+            return filterGroup.CombineLogic switch
+            {
+                CombineLogic.Or => results.Any(x => x),
+                CombineLogic.Not => !results.Any(x => x),
+                _ => results.All(x => x)
+            };
+        }
+
+        /// <summary>
+        /// 判断日志条目是否被单条规则选中，排除规则取反
+        /// </summary>
+        public static bool Matches(FilterRule rule, LogEntry entry)
+        {
+            var options = rule.CaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase;
+            var matched = rule.Type switch
+            {
+                FilterType.Keyword => entry.RawLine.Contains(rule.Value,
+                    rule.CaseSensitive ? StringComparison.Ordinal : StringComparison.OrdinalIgnoreCase),
+                FilterType.Regex => Regex.IsMatch(entry.RawLine, rule.Value, options),
+                FilterType.IpAddress => entry.Ip == rule.Value,
+                FilterType.IpRange => IsInCidr(entry.Ip, rule.Value),
+                FilterType.UserAgent => Regex.IsMatch(entry.UserAgent, rule.Value, options),
+                FilterType.Url => Regex.IsMatch(entry.Url, rule.Value, options),
+                FilterType.StatusCode => Regex.IsMatch(entry.Status.ToString(), rule.Value),
+                FilterType.Method => string.Equals(entry.Method, rule.Value, StringComparison.OrdinalIgnoreCase),
+                FilterType.ResponseSize => long.TryParse(rule.Value, out var minSize) && entry.Size > minSize,
+                _ => true
+            };
+            return rule.Logic == FilterLogic.Exclude ? !matched : matched;
+        }
+
+        /// <summary>
+        /// 判断 IPv4 地址是否在 CIDR 范围内
+        /// </summary>
+        private static bool IsInCidr(string ip, string cidr)
+        {
+            if (!ValidateCidr(cidr) || !IPAddress.TryParse(ip, out var address))
+                return false;
+
+            var parts = cidr.Split('/');
+            var network = IPAddress.Parse(parts[0]);
+            if (address.AddressFamily != AddressFamily.InterNetwork || network.AddressFamily != AddressFamily.InterNetwork)
+                return false;
+
+            var prefixLength = int.Parse(parts[1]);
+            var mask = prefixLength == 0 ? 0u : uint.MaxValue << (32 - prefixLength);
+            return (BinaryPrimitives.ReadUInt32BigEndian(address.GetAddressBytes()) & mask) ==
+                   (BinaryPrimitives.ReadUInt32BigEndian(network.GetAddressBytes()) & mask);
         }
     }
 }

@@ -254,7 +254,7 @@ public class GeoLocationViewModel : INotifyPropertyChanged
                     DataLabelsPaint = new SolidColorPaint(SKColors.Black) { SKTypeface = chineseTypeface },
                     DataLabelsSize = 12,
                     DataLabelsPosition = LiveChartsCore.Measure.DataLabelsPosition.Right,
-                    TooltipLabelFormatter = point => $"{topProvinces[point.Index].Province}: {point.PrimaryValue} IP"
+                    YToolTipLabelFormatter = point => $"{topProvinces[point.Index].Province}: {point.Coordinate.PrimaryValue} IP"
                 }
             };
 
@@ -297,7 +297,7 @@ public class GeoLocationViewModel : INotifyPropertyChanged
                     DataLabelsPaint = new SolidColorPaint(SKColors.Black) { SKTypeface = chineseTypeface },
                     DataLabelsSize = 12,
                     DataLabelsPosition = LiveChartsCore.Measure.DataLabelsPosition.Right,
-                    TooltipLabelFormatter = point => $"{topCities[point.Index].City}: {point.PrimaryValue} IP"
+                    YToolTipLabelFormatter = point => $"{topCities[point.Index].City}: {point.Coordinate.PrimaryValue} IP"
                 }
             };
 
@@ -338,7 +338,7 @@ public class GeoLocationViewModel : INotifyPropertyChanged
                     DataLabelsPaint = new SolidColorPaint(SKColors.Black) { SKTypeface = chineseTypeface },
                     DataLabelsSize = 12,
                     DataLabelsPosition = LiveChartsCore.Measure.DataLabelsPosition.Right,
-                    TooltipLabelFormatter = point => $"{topIsps[point.Index].Isp}: {point.PrimaryValue} IP"
+                    YToolTipLabelFormatter = point => $"{topIsps[point.Index].Isp}: {point.Coordinate.PrimaryValue} IP"
                 }
             };
 
@@ -383,7 +383,7 @@ public class GeoLocationViewModel : INotifyPropertyChanged
                     DataLabelsPaint = new SolidColorPaint(SKColors.Black) { SKTypeface = chineseTypeface },
                     DataLabelsSize = 12,
                     DataLabelsPosition = LiveChartsCore.Measure.DataLabelsPosition.Right,
-                    TooltipLabelFormatter = point => $"{topCountriesByRequests[point.Index].Country}: {point.PrimaryValue} 请求"
+                    YToolTipLabelFormatter = point => $"{topCountriesByRequests[point.Index].Country}: {point.Coordinate.PrimaryValue} 请求"
                 }
             };
 

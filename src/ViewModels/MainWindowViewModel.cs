@@ -373,7 +373,7 @@ namespace LogAnalyzer.Core.ViewModels
                     GeometryStroke = new SolidColorPaint(SKColor.Parse("#1976D2")) { StrokeThickness = 2 },
                     GeometryFill = new SolidColorPaint(SKColors.White),
                     LineSmoothness = 0.5,
-                    TooltipLabelFormatter = (point) => $"请求数: {point.PrimaryValue:N0}"
+                    YToolTipLabelFormatter = (point) => $"请求数: {point.Coordinate.PrimaryValue:N0}"
                 }
             };
 
@@ -514,7 +514,7 @@ namespace LogAnalyzer.Core.ViewModels
                     GeometryStroke = new SolidColorPaint(SKColor.Parse("#388E3C")) { StrokeThickness = 2 },
                     GeometryFill = new SolidColorPaint(SKColors.White),
                     LineSmoothness = 0.5,
-                    TooltipLabelFormatter = (point) => $"2xx 成功: {point.PrimaryValue}"
+                    YToolTipLabelFormatter = (point) => $"2xx 成功: {point.Coordinate.PrimaryValue}"
                 });
 
                 // 3xx 重定向 - 蓝色系
@@ -528,7 +528,7 @@ namespace LogAnalyzer.Core.ViewModels
                     GeometryStroke = new SolidColorPaint(SKColor.Parse("#1976D2")) { StrokeThickness = 2 },
                     GeometryFill = new SolidColorPaint(SKColors.White),
                     LineSmoothness = 0.5,
-                    TooltipLabelFormatter = (point) => $"3xx 重定向: {point.PrimaryValue}"
+                    YToolTipLabelFormatter = (point) => $"3xx 重定向: {point.Coordinate.PrimaryValue}"
                 });
 
                 // 4xx 客户端错误 - 橙色
@@ -542,7 +542,7 @@ namespace LogAnalyzer.Core.ViewModels
                     GeometryStroke = new SolidColorPaint(SKColor.Parse("#F57C00")) { StrokeThickness = 2 },
                     GeometryFill = new SolidColorPaint(SKColors.White),
                     LineSmoothness = 0.5,
-                    TooltipLabelFormatter = (point) => $"4xx 客户端错误: {point.PrimaryValue}"
+                    YToolTipLabelFormatter = (point) => $"4xx 客户端错误: {point.Coordinate.PrimaryValue}"
                 });
 
                 // 5xx 服务器错误 - 红色
@@ -556,7 +556,7 @@ namespace LogAnalyzer.Core.ViewModels
                     GeometryStroke = new SolidColorPaint(SKColor.Parse("#D32F2F")) { StrokeThickness = 2 },
                     GeometryFill = new SolidColorPaint(SKColors.White),
                     LineSmoothness = 0.5,
-                    TooltipLabelFormatter = (point) => $"5xx 服务器错误: {point.PrimaryValue}"
+                    YToolTipLabelFormatter = (point) => $"5xx 服务器错误: {point.Coordinate.PrimaryValue}"
                 });
 
                 StatusCodeTrendsSeries = allSeries.ToArray();
@@ -641,7 +641,7 @@ namespace LogAnalyzer.Core.ViewModels
                         DataLabelsPaint = new SolidColorPaint(SKColors.Black) { SKTypeface = SKTypeface.FromFamilyName("Microsoft YaHei", SKFontStyle.Normal) },
                         DataLabelsSize = 12,
                         DataLabelsPosition = DataLabelsPosition.Right,
-                        TooltipLabelFormatter = (point) => $"{orderedDistribution[point.Index].Label}: {point.PrimaryValue} 请求"
+                        YToolTipLabelFormatter = (point) => $"{orderedDistribution[point.Index].Label}: {point.Coordinate.PrimaryValue} 请求"
                     }
                 };
 
@@ -689,7 +689,7 @@ namespace LogAnalyzer.Core.ViewModels
                     GeometryStroke = new SolidColorPaint(SKColor.Parse("#1976D2")) { StrokeThickness = 2 },
                     GeometryFill = new SolidColorPaint(SKColors.White),
                     LineSmoothness = 0.5,
-                    TooltipLabelFormatter = (point) => $"平均: {point.PrimaryValue:F2} ms"
+                    YToolTipLabelFormatter = (point) => $"平均: {point.Coordinate.PrimaryValue:F2} ms"
                 });
 
                 // P50 and P95 are drawn without fill so the three lines stay readable where they
@@ -704,7 +704,7 @@ namespace LogAnalyzer.Core.ViewModels
                     GeometryStroke = new SolidColorPaint(SKColor.Parse("#388E3C")) { StrokeThickness = 2 },
                     GeometryFill = new SolidColorPaint(SKColors.White),
                     LineSmoothness = 0.5,
-                    TooltipLabelFormatter = (point) => $"中位数: {point.PrimaryValue:F2} ms"
+                    YToolTipLabelFormatter = (point) => $"中位数: {point.Coordinate.PrimaryValue:F2} ms"
                 });
 
                 hourlySeries.Add(new LineSeries<double>
@@ -717,7 +717,7 @@ namespace LogAnalyzer.Core.ViewModels
                     GeometryStroke = new SolidColorPaint(SKColor.Parse("#F57C00")) { StrokeThickness = 2 },
                     GeometryFill = new SolidColorPaint(SKColors.White),
                     LineSmoothness = 0.5,
-                    TooltipLabelFormatter = (point) => $"P95: {point.PrimaryValue:F2} ms"
+                    YToolTipLabelFormatter = (point) => $"P95: {point.Coordinate.PrimaryValue:F2} ms"
                 });
 
                 // List order sets legend order: average, median, then P95.

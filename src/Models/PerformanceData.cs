@@ -32,23 +32,19 @@ public class PerformanceData
     /// <summary>
     /// 按平均响应时间评定性能等级
     /// </summary>
-    public string GetPerformanceLevel() => AverageResponseTime switch
-    {
-        < 100 => "优秀",
-        < 300 => "良好",
-        < 1000 => "一般",
-        _ => "较差"
-    };
+    public string GetPerformanceLevel() => Grade().Level;
 
     /// <summary>
     /// 性能等级对应的颜色（#RRGGBB）
     /// </summary>
-    public string GetPerformanceLevelColor() => AverageResponseTime switch
+    public string GetPerformanceLevelColor() => Grade().Color;
+
+    private (string Level, string Color) Grade() => AverageResponseTime switch
     {
-        < 100 => "#4CAF50",
-        < 300 => "#8BC34A",
-        < 1000 => "#FF9800",
-        _ => "#F44336"
+        < 100 => ("优秀", "#4CAF50"),
+        < 300 => ("良好", "#8BC34A"),
+        < 1000 => ("一般", "#FF9800"),
+        _ => ("较差", "#F44336")
     };
 }
 

@@ -443,7 +443,7 @@ namespace LogAnalyzer.Core.Analyzers
             var insights = GenerateInsights(
                 totalRequests,
                 errorRate,
-                peakHour,
+                hours.Count > 0 ? peakHour : -1,
                 bots.Count,
                 attackAttempts.Count,
                 maxResponseSize,
@@ -775,8 +775,8 @@ namespace LogAnalyzer.Core.Analyzers
                 });
             }
 
-            // Hour 0 is treated as "no peak", so a real peak at midnight produces no insight.
-            if (peakHour > 0)
+            // -1 means no hour was recorded; hour 0 is a real midnight peak.
+            if (peakHour >= 0)
             {
                 insights.Add(new Insight
                 {

@@ -111,8 +111,8 @@ public class SecurityAnalyzer
             maxSeverity = Math.Max(maxSeverity, 10);
         }
 
-        // 命令注入检测
-        if (new[] { '|', '&', ';', '`', '$', '(', ')' }.Any(c => url.Contains(c)))
+        // 命令注入检测（单个 & 是查询参数分隔符，只把 && 算作命令连接）
+        if (new[] { "|", "&&", ";", "`", "$", "(", ")" }.Any(url.Contains))
         {
             attacks.Add(new AttackInfo { Type = "命令注入尝试", Severity = "高", Score = 10 });
             maxSeverity = Math.Max(maxSeverity, 10);

@@ -1,7 +1,5 @@
-using System.Buffers.Binary;
 using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using LogAnalyzer.Core.Models;
@@ -96,9 +94,9 @@ namespace LogAnalyzer.Core.Services
             }
             catch (Exception ex)
             {
-                // Save failures are only logged; the in-memory list still holds the change, so
-                // memory and disk can differ.
+                // The in-memory list still holds the change; the caller is told the write failed.
                 Log.Error(ex, "保存过滤器模板失败");
+                throw;
             }
         }
 
@@ -281,15 +279,13 @@ namespace LogAnalyzer.Core.Services
             if (parts.Length != 2)
                 return false;
 
-            if (!System.Net.IPAddress.TryParse(parts[0], out _))
+            if (!System.Net.IPAddress.TryParse(parts[0], out var address))
                 return false;
 
             if (!int.TryParse(parts[1], out int prefixLength))
                 return false;
 
-            // The prefix is limited to 0–32 even when the address part is IPv6, so an IPv6 CIDR
-            // such as "::/64" is rejected.
-            return prefixLength >= 0 && prefixLength <= 32;
+            return prefixLength >= 0 && prefixLength <= address.GetAddressBytes().Length * 8;
         }
 
         /// <summary>
@@ -330,7 +326,7 @@ namespace LogAnalyzer.Core.Services
         }
 
         /// <summary>
-        /// 判断 IPv4 地址是否在 CIDR 范围内
+        /// 判断 IP 地址（IPv4 或 IPv6）是否在 CIDR 范围内
         /// </summary>
         private static bool IsInCidr(string ip, string cidr)
         {
@@ -338,14 +334,19 @@ namespace LogAnalyzer.Core.Services
                 return false;
 
             var parts = cidr.Split('/');
-            var network = IPAddress.Parse(parts[0]);
-            if (address.AddressFamily != AddressFamily.InterNetwork || network.AddressFamily != AddressFamily.InterNetwork)
+            var addressBytes = address.GetAddressBytes();
+            var networkBytes = IPAddress.Parse(parts[0]).GetAddressBytes();
+            if (addressBytes.Length != networkBytes.Length)
                 return false;
 
             var prefixLength = int.Parse(parts[1]);
-            var mask = prefixLength == 0 ? 0u : uint.MaxValue << (32 - prefixLength);
-            return (BinaryPrimitives.ReadUInt32BigEndian(address.GetAddressBytes()) & mask) ==
-                   (BinaryPrimitives.ReadUInt32BigEndian(network.GetAddressBytes()) & mask);
+            for (var i = 0; prefixLength > 0; i++, prefixLength -= 8)
+            {
+                var mask = (byte)(0xFF << (8 - Math.Min(8, prefixLength)));
+                if ((addressBytes[i] & mask) != (networkBytes[i] & mask))
+                    return false;
+            }
+            return true;
         }
     }
 }

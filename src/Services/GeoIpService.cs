@@ -166,6 +166,11 @@ namespace LogAnalyzer.Core.Services
         /// </summary>
         private bool IsPrivateIp(IPAddress ip)
         {
+            if (ip.IsIPv4MappedToIPv6) ip = ip.MapToIPv4();
+            // IPv6 环回、唯一本地和链路本地地址
+            if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6)
+                return IPAddress.IsLoopback(ip) || ip.IsIPv6UniqueLocal || ip.IsIPv6LinkLocal;
+
             var bytes = ip.GetAddressBytes();
             
             // 10.0.0.0/8

@@ -191,8 +191,9 @@ public class GeoLocationViewModel : INotifyPropertyChanged
 
     private void UpdateChartData()
     {
-        // When there is no usable data, the method returns without touching anything. The charts
-        // from the previous GeoData stay bound and are not cleared.
+        // The charts of the previous GeoData are cleared first, so none outlives the data it shows.
+        CountryPieSeries = ProvinceSeries = CitySeries = IspSeries = CountryByRequestsSeries = null;
+        ProvinceXAxes = ProvinceYAxes = CityXAxes = CityYAxes = IspXAxes = IspYAxes = CountryByRequestsXAxes = CountryByRequestsYAxes = null;
         if (_geoData == null || !_geoData.HasGeoData) return;
 
         // 创建支持中文的字体 - 使用黑色文字
@@ -223,6 +224,7 @@ public class GeoLocationViewModel : INotifyPropertyChanged
             // Only the first ten entries are charted, in the order the source supplies them;
             // nothing here sorts them, so the source order decides what counts as top ten.
             var topCountries = _geoData.TopCountries.Take(10);
+            var totalUniqueIps = _geoData.TotalUniqueIps;
             // Colors cycle through the ten-entry palette by position, so the Take(10) above means
             // no two slices share a color. Showing more than ten slices would repeat colors.
             var pieSeries = topCountries.Select((x, index) => new PieSeries<int>
@@ -233,7 +235,7 @@ public class GeoLocationViewModel : INotifyPropertyChanged
                 DataLabelsPaint = new SolidColorPaint(SKColors.White) { SKTypeface = chineseTypeface },
                 DataLabelsSize = 14,
                 DataLabelsPosition = LiveChartsCore.Measure.PolarLabelsPosition.Outer,
-                DataLabelsFormatter = point => $"{x.Country}\n{x.Count} ({(x.Count * 100.0 / _geoData.TotalUniqueIps):F1}%)"
+                DataLabelsFormatter = point => $"{x.Country}\n{x.Count} ({(x.Count * 100.0 / totalUniqueIps):F1}%)"
             }).ToArray();
 
             CountryPieSeries = pieSeries;

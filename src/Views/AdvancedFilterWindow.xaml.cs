@@ -174,7 +174,15 @@ public partial class AdvancedFilterWindow : Window
                 CombineLogic = RadioAnd.IsChecked == true ? CombineLogic.And : CombineLogic.Or
             };
 
-            _filterService.SaveTemplate(template);
+            try
+            {
+                _filterService.SaveTemplate(template);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"保存模板失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             LoadTemplates();
             StatusMessage.Text = $"✓ 模板「{template.Name}」已保存";
         }
@@ -233,7 +241,15 @@ public partial class AdvancedFilterWindow : Window
             MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
         {
             // Templates are deleted by name, so the name is what identifies a saved template.
-            _filterService.DeleteTemplate(template.Name);
+            try
+            {
+                _filterService.DeleteTemplate(template.Name);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"删除模板失败：{ex.Message}", "错误", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
             LoadTemplates();
             StatusMessage.Text = $"✓ 模板「{template.Name}」已删除";
         }

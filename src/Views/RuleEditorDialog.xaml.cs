@@ -454,28 +454,18 @@ namespace LogAnalyzer.Core.Views
                     return;
                 }
 
-                var isMatch = false;
                 try
                 {
-                    // Only the Regex type is run as a pattern here; every other type, including
-                    // UserAgent, Url and StatusCode, is tried as a plain substring.
-                    if (rule.Type == FilterType.Regex)
+                    // The test text stands in for the field the rule reads, and is matched the
+                    // same way the filter matches it; Matches also flips the result for Exclude.
+                    var text = testInput.Text.Trim();
+                    var entry = new LogEntry
                     {
-                        isMatch = System.Text.RegularExpressions.Regex.IsMatch(testInput.Text, rule.Value,
-                            rule.CaseSensitive ? RegexOptions.None : RegexOptions.IgnoreCase);
-                    }
-                    else
-                    {
-                        // Contains with an empty Value would always be true, but the editor never
-                        // passes a blank value.
-                        isMatch = rule.CaseSensitive
-                            ? testInput.Text.Contains(rule.Value)
-                            : testInput.Text.Contains(rule.Value, StringComparison.OrdinalIgnoreCase);
-                    }
-
-                    // Exclude flips the result: text that matches an Exclude rule is reported as
-                    // filtered out.
-                    var shouldSelect = rule.Logic == FilterLogic.Include ? isMatch : !isMatch;
+                        RawLine = text, Ip = text, Method = text, Url = text, UserAgent = text,
+                        Status = int.TryParse(text, out var status) ? status : 0,
+                        Size = long.TryParse(text, out var size) ? size : 0
+                    };
+                    var shouldSelect = FilterService.Matches(rule, entry);
                     resultText.Text = shouldSelect ?
                         "✓ 匹配成功：此数据会被过滤器选中" :
                         "✗ 不匹配：此数据会被过滤器排除";

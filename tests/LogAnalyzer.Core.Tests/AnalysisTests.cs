@@ -180,6 +180,11 @@ public class AnalysisTests
         (attacks, severity) = SecurityAnalyzer.DetectAttacks("/index.html", "GET", TestLog.Chrome);
         Assert.Empty(attacks);
         Assert.Equal(0, severity);
+
+        (attacks, severity) = SecurityAnalyzer.DetectAttacks("/search?q=shoes&page=2&sort=price", "GET", TestLog.Chrome);
+        Assert.Empty(attacks);
+        (attacks, severity) = SecurityAnalyzer.DetectAttacks("/run?cmd=id&&whoami", "GET", null);
+        Assert.Equal("命令注入尝试", Assert.Single(attacks).Type);
     }
 
     [Fact]

@@ -100,6 +100,6 @@ public class FilterTests
         Assert.True(FilterService.ValidateCidr("192.168.1.0/24"));
         Assert.False(FilterService.ValidateCidr("192.168.1.0/33"));
         Assert.False(FilterService.ValidateCidr("192.168.1.0"));
-        Assert.False(FilterService.ValidateCidr("::/64"));
+        Assert.True(FilterService.ValidateCidr("::/64"));
     }
 }

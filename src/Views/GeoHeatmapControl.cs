@@ -140,10 +140,10 @@ public class GeoHeatmapControl : UserControl
         else if (value < 0.5)
         {
             // 青色 -> 黄色
-            byte g = (byte)(255 * ((value - 0.25) / 0.25));
+            byte r = (byte)(255 * ((value - 0.25) / 0.25));
             // For example, 0.375 gives (127,255,127).
             byte b = (byte)(255 * (1 - (value - 0.25) / 0.25));
-            return Color.FromRgb(g, 255, b);
+            return Color.FromRgb(r, 255, b);
         }
         else if (value < 0.75)
         {

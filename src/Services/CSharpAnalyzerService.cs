@@ -168,7 +168,7 @@ namespace LogAnalyzer.Core.Services
 
                 progress?.Report(new AnalysisProgress { Percentage = 90, Message = "正在生成报告..." });
 
-                // 转换为 WPF 模型（添加新字段）
+                // 转换为 WPF 模型
                 var wpfResult = ConvertToWpfModel(analysisResult);
                 // The conversion always sets GeoLocationData to null, so it has to be assigned
                 // after ConvertToWpfModel, not before.
@@ -238,7 +238,7 @@ namespace LogAnalyzer.Core.Services
                     Size = r.Size
                 }).ToList() ?? new List<AccessRecord>(),
 
-                // 新增字段
+                // 爬虫、来源、错误与会话字段
                 SpiderStats = coreResult.SpiderStats,
                 SpiderDetails = coreResult.SpiderDetails?.ToDictionary(
                     x => x.Key,

@@ -417,7 +417,7 @@ namespace LogAnalyzer.Core.ViewModels
                     {
                         SKTypeface = chineseTypeface
                     },
-                    DataLabelsSize = 10, // 稍微减小字体大小
+                    DataLabelsSize = 10,
                     DataLabelsPosition = DataLabelsPosition.Right
                 }
             };
@@ -463,7 +463,7 @@ namespace LogAnalyzer.Core.ViewModels
                     {
                         SKTypeface = chineseTypeface
                     },
-                    DataLabelsSize = 10, // 稍微减小字体大小
+                    DataLabelsSize = 10,
                     DataLabelsPosition = DataLabelsPosition.Right
                 }
             };

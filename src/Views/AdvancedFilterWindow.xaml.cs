@@ -10,7 +10,7 @@ using Serilog;
 namespace LogAnalyzer.Core.Views;
 
 /// <summary>
-/// 高级过滤窗口 - 完整版
+/// 高级过滤窗口
 /// </summary>
 public partial class AdvancedFilterWindow : Window
 {

@@ -367,8 +367,7 @@ namespace LogAnalyzer.Core.Analyzers
         {
             try
             {
-                var uri = new Uri(url);
-                return uri.Host;
+                return new Uri(url).Host;
             }
             catch
             {

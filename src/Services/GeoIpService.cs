@@ -138,15 +138,13 @@ namespace LogAnalyzer.Core.Services
 
                 var response = _reader.City(ip);
                 
-                var geoInfo = new GeoInfo
+                return new GeoInfo
                 {
                     Country = response.Country.Names.TryGetValue("zh-CN", out var country) ? country : response.Country.Name ?? "未知",
                     Province = response.MostSpecificSubdivision.Names.TryGetValue("zh-CN", out var province) ? province : response.MostSpecificSubdivision.Name ?? "未知",
                     City = response.City.Names.TryGetValue("zh-CN", out var city) ? city : response.City.Name ?? "未知",
                     Isp = response.Traits.Organization ?? "未知"
                 };
-
-                return geoInfo;
             }
             catch (AddressNotFoundException)
             {

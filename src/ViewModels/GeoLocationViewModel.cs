@@ -227,7 +227,7 @@ public class GeoLocationViewModel : INotifyPropertyChanged
             var totalUniqueIps = _geoData.TotalUniqueIps;
             // Colors cycle through the ten-entry palette by position, so the Take(10) above means
             // no two slices share a color. Showing more than ten slices would repeat colors.
-            var pieSeries = topCountries.Select((x, index) => new PieSeries<int>
+            CountryPieSeries = topCountries.Select((x, index) => new PieSeries<int>
             {
                 Values = new[] { x.Count },
                 Name = x.Country,
@@ -237,8 +237,6 @@ public class GeoLocationViewModel : INotifyPropertyChanged
                 DataLabelsPosition = LiveChartsCore.Measure.PolarLabelsPosition.Outer,
                 DataLabelsFormatter = point => $"{x.Country}\n{x.Count} ({(x.Count * 100.0 / totalUniqueIps):F1}%)"
             }).ToArray();
-
-            CountryPieSeries = pieSeries;
         }
 
         // 省份柱状图（只显示前10个）

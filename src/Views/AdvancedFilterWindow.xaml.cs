@@ -148,7 +148,6 @@ public partial class AdvancedFilterWindow : Window
 
     private void LoadTemplate_Click(object sender, RoutedEventArgs e)
     {
-        FindName("");
         StatusMessage.Text = "请在「我的模板」标签页中选择要加载的模板";
     }
 

@@ -349,7 +349,7 @@ namespace LogAnalyzer.Core.Views
             var type = (FilterType)Enum.Parse(typeof(FilterType),
                 (FilterTypeComboBox.SelectedItem as ComboBoxItem)?.Tag?.ToString() ?? "Keyword");
 
-            var rule = new FilterRule
+            return new FilterRule
             {
                 Name = RuleNameTextBox.Text.Trim(),
                 Type = type,
@@ -360,8 +360,6 @@ namespace LogAnalyzer.Core.Views
                 Description = DescriptionTextBox.Text.Trim(),
                 CreatedAt = _originalRule?.CreatedAt ?? DateTime.Now
             };
-
-            return rule;
         }
     }
 

@@ -249,7 +249,7 @@ namespace LogAnalyzer.Core.Services
             {
                 // Matching against an empty string is enough to force the pattern to be parsed, so
                 // an invalid pattern throws here.
-                System.Text.RegularExpressions.Regex.Match("", pattern);
+                Regex.Match("", pattern);
                 return true;
             }
             catch
@@ -264,7 +264,7 @@ namespace LogAnalyzer.Core.Services
         public static bool ValidateIpAddress(string ip)
         {
             // Accepts both IPv4 and IPv6 forms. A null input returns false.
-            return System.Net.IPAddress.TryParse(ip, out _);
+            return IPAddress.TryParse(ip, out _);
         }
 
         /// <summary>
@@ -279,7 +279,7 @@ namespace LogAnalyzer.Core.Services
             if (parts.Length != 2)
                 return false;
 
-            if (!System.Net.IPAddress.TryParse(parts[0], out var address))
+            if (!IPAddress.TryParse(parts[0], out var address))
                 return false;
 
             if (!int.TryParse(parts[1], out int prefixLength))

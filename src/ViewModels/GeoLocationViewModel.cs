@@ -22,14 +22,14 @@ public class GeoLocationViewModel : INotifyPropertyChanged
     private ISeries[]? _citySeries;
     private ISeries[]? _ispSeries;
     private ISeries[]? _countryByRequestsSeries;
-    private LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? _provinceXAxes;
-    private LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? _provinceYAxes;
-    private LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? _cityXAxes;
-    private LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? _cityYAxes;
-    private LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? _ispXAxes;
-    private LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? _ispYAxes;
-    private LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? _countryByRequestsXAxes;
-    private LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? _countryByRequestsYAxes;
+    private ICartesianAxis[]? _provinceXAxes;
+    private ICartesianAxis[]? _provinceYAxes;
+    private ICartesianAxis[]? _cityXAxes;
+    private ICartesianAxis[]? _cityYAxes;
+    private ICartesianAxis[]? _ispXAxes;
+    private ICartesianAxis[]? _ispYAxes;
+    private ICartesianAxis[]? _countryByRequestsXAxes;
+    private ICartesianAxis[]? _countryByRequestsYAxes;
 
     public GeoLocationViewModel()
     {
@@ -136,49 +136,49 @@ public class GeoLocationViewModel : INotifyPropertyChanged
     }
 
     // 坐标轴属性
-    public LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? ProvinceXAxes
+    public ICartesianAxis[]? ProvinceXAxes
     {
         get => _provinceXAxes;
         set { _provinceXAxes = value; OnPropertyChanged(nameof(ProvinceXAxes)); }
     }
 
-    public LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? ProvinceYAxes
+    public ICartesianAxis[]? ProvinceYAxes
     {
         get => _provinceYAxes;
         set { _provinceYAxes = value; OnPropertyChanged(nameof(ProvinceYAxes)); }
     }
 
-    public LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? CityXAxes
+    public ICartesianAxis[]? CityXAxes
     {
         get => _cityXAxes;
         set { _cityXAxes = value; OnPropertyChanged(nameof(CityXAxes)); }
     }
 
-    public LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? CityYAxes
+    public ICartesianAxis[]? CityYAxes
     {
         get => _cityYAxes;
         set { _cityYAxes = value; OnPropertyChanged(nameof(CityYAxes)); }
     }
 
-    public LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? IspXAxes
+    public ICartesianAxis[]? IspXAxes
     {
         get => _ispXAxes;
         set { _ispXAxes = value; OnPropertyChanged(nameof(IspXAxes)); }
     }
 
-    public LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? IspYAxes
+    public ICartesianAxis[]? IspYAxes
     {
         get => _ispYAxes;
         set { _ispYAxes = value; OnPropertyChanged(nameof(IspYAxes)); }
     }
 
-    public LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? CountryByRequestsXAxes
+    public ICartesianAxis[]? CountryByRequestsXAxes
     {
         get => _countryByRequestsXAxes;
         set { _countryByRequestsXAxes = value; OnPropertyChanged(nameof(CountryByRequestsXAxes)); }
     }
 
-    public LiveChartsCore.Kernel.Sketches.ICartesianAxis[]? CountryByRequestsYAxes
+    public ICartesianAxis[]? CountryByRequestsYAxes
     {
         get => _countryByRequestsYAxes;
         set { _countryByRequestsYAxes = value; OnPropertyChanged(nameof(CountryByRequestsYAxes)); }

@@ -557,7 +557,7 @@ namespace LogAnalyzer.Core.Views
         /// The warning and the data container are toggled as a pair, so exactly one of them is
         /// visible.
         /// </summary>
-        private void UpdatePerformanceAnalysis(LogAnalyzer.Core.Models.PerformanceData? performanceData)
+        private void UpdatePerformanceAnalysis(PerformanceData? performanceData)
         {
             // A null object and one without response times are treated the same way, for logs that
             // carry no timing field.

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using LogAnalyzer.Core.Models;
@@ -94,7 +93,7 @@ namespace LogAnalyzer.Core.Views
         /// <summary>
         /// 过滤类型改变
         /// </summary>
-        private void FilterTypeComboBox_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        private void FilterTypeComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             UpdateHint();
             ValidateValue();
@@ -103,7 +102,7 @@ namespace LogAnalyzer.Core.Views
         /// <summary>
         /// 值文本改变
         /// </summary>
-        private void ValueTextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
+        private void ValueTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             ValidateValue();
         }
@@ -379,9 +378,9 @@ namespace LogAnalyzer.Core.Views
             Height = 350;
             WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
-            var panel = new System.Windows.Controls.StackPanel { Margin = new Thickness(20) };
+            var panel = new StackPanel { Margin = new Thickness(20) };
 
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "规则测试功能",
                 FontSize = 16,
@@ -389,45 +388,45 @@ namespace LogAnalyzer.Core.Views
                 Margin = new Thickness(0, 0, 0, 10)
             });
 
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "规则名称：" + rule.Name,
                 Margin = new Thickness(0, 5, 0, 5)
             });
 
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = $"类型：{rule.Type}",
                 Margin = new Thickness(0, 5, 0, 5)
             });
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "逻辑：" + (rule.Logic == FilterLogic.Include ? "包含" : "排除"),
                 Margin = new Thickness(0, 5, 0, 5)
             });
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "匹配值：" + rule.Value,
                 Margin = new Thickness(0, 5, 0, 10)
             });
 
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "输入测试数据：",
                 FontWeight = FontWeights.SemiBold,
                 Margin = new Thickness(0, 10, 0, 5)
             });
 
-            var testInput = new System.Windows.Controls.TextBox
+            var testInput = new TextBox
             {
                 Height = 80,
                 TextWrapping = TextWrapping.Wrap,
                 AcceptsReturn = true,
-                VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto
+                VerticalScrollBarVisibility = ScrollBarVisibility.Auto
             };
             panel.Children.Add(testInput);
 
-            var testButton = new System.Windows.Controls.Button
+            var testButton = new Button
             {
                 Content = "测试匹配",
                 Width = 100,
@@ -437,7 +436,7 @@ namespace LogAnalyzer.Core.Views
             };
             panel.Children.Add(testButton);
 
-            var resultText = new System.Windows.Controls.TextBlock
+            var resultText = new TextBlock
             {
                 Margin = new Thickness(0, 10, 0, 0),
                 TextWrapping = TextWrapping.Wrap
